@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -29,43 +30,48 @@ namespace HoverBikeMod.Tests
             ModManager.LoadMod(modFolder ?? BuiltModFolder);
         }
 
-        public EntityHoverBike Bike { get; private set; }
-        public EntityPlayerLocal Rider { get; private set; }
+        public readonly List<EntityHoverBike> Bikes = new List<EntityHoverBike>();
 
-        public EntityHoverBike SpawnMountedBike(bool male = true, float height = 1.3f)
+        public EntityHoverBike SpawnMountedBike(bool male = true, float x = 0f, float height = 1.3f)
         {
-            Bike = (EntityHoverBike)World.SpawnEntity("vehicleHoverBike", new Vector3(0f, height, 0f));
-            Rider = World.SpawnLocalPlayer(male, Vector3.zero);
-            Bike.IsEngineRunning = true;
-            Bike.AttachEntityToSelf(Rider, 0);
-            return Bike;
+            var bike = (EntityHoverBike)World.SpawnEntity("vehicleHoverBike", new Vector3(x, height, 0f));
+            bike.IsEngineRunning = true;
+            bike.AttachEntityToSelf(World.SpawnLocalPlayer(male, Vector3.zero), 0);
+            Bikes.Add(bike);
+            return bike;
         }
 
+        // Gives every bike the same input for a while.
         public void Drive(float seconds, float forward = 0f, float strafe = 0f, bool jump = false, bool down = false, bool turbo = false)
         {
-            MovementInput input = Bike.movementInput;
-            input.moveForward = forward;
-            input.moveStrafe = strafe;
-            input.jump = jump;
-            input.down = down;
-            input.running = turbo;
+            foreach (EntityHoverBike bike in Bikes)
+            {
+                MovementInput input = bike.movementInput;
+                input.moveForward = forward;
+                input.moveStrafe = strafe;
+                input.jump = jump;
+                input.down = down;
+                input.running = turbo;
+            }
             World.RunSeconds(seconds);
         }
 
         // Clearance as the probes measure it: the sphere's travel down to the ground.
-        public float Clearance
+        public static float Clearance(EntityHoverBike bike)
         {
-            get
-            {
-                var hits = new RaycastHit[8];
-                int count = Physics.SphereCastNonAlloc(Bike.PhysicsTransform.Find("Probes/ProbeCenter").position, 0.16f, Vector3.down, hits, 50f, ~0, QueryTriggerInteraction.Ignore);
-                return hits.Take(count).Min(hit => hit.distance);
-            }
+            var hits = new RaycastHit[8];
+            int count = Physics.SphereCastNonAlloc(bike.PhysicsTransform.Find("Probes/ProbeCenter").position, 0.16f, Vector3.down, hits, 50f, ~0, QueryTriggerInteraction.Ignore);
+            return hits.Take(count).Min(hit => hit.distance);
         }
 
-        public float PlanarSpeed
+        public static float Tilt(EntityHoverBike bike)
         {
-            get { return new Vector3(Bike.vehicleRB.velocity.x, 0f, Bike.vehicleRB.velocity.z).magnitude; }
+            return (float)Math.Acos(Mathf.Clamp(Vector3.Dot(bike.PhysicsTransform.up, Vector3.up), -1f, 1f)) * Mathf.Rad2Deg;
+        }
+
+        public static float PlanarSpeed(EntityHoverBike bike)
+        {
+            return new Vector3(bike.vehicleRB.velocity.x, 0f, bike.vehicleRB.velocity.z).magnitude;
         }
 
         public void Dispose()

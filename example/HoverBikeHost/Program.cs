@@ -50,7 +50,7 @@ namespace HoverBikeHost
             world.AddBox("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(500f, 1f, 500f), "Terrain");
             if (block)
             {
-                world.AddBox("Block", new Vector3(0f, 0.3f, 40f), new Vector3(20f, 0.6f, 50f), "Default");
+                world.AddBox("Block", new Vector3(0f, 0.5f, 40f), new Vector3(20f, 1f, 50f), "Default");
             }
             if (ledge)
             {

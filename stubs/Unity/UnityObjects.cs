@@ -27,13 +27,12 @@ namespace UnityEngine
             var gameObject = target as GameObject;
             if (gameObject != null)
             {
-                foreach (Transform child in gameObject.transform.Children.ToArray())
-                {
-                    Destroy(child.gameObject);
-                }
                 gameObject.transform.SetParent(null);
-                GameObject.Scene.Remove(gameObject);
-                gameObject.Destroyed = true;
+                foreach (Transform node in gameObject.transform.GetComponentsInChildren<Transform>(true))
+                {
+                    GameObject.Scene.Remove(node.gameObject);
+                    node.gameObject.Destroyed = true;
+                }
             }
         }
 

@@ -53,7 +53,8 @@ namespace UnityEngine
             if (!isKinematic)
             {
                 velocity += (pendingAcceleration + (useGravity ? Physics.gravity : Vector3.zero)) * deltaTime;
-                angularVelocity += pendingAngularAcceleration * deltaTime;
+                // Unity's default angular drag of 0.05.
+                angularVelocity = (angularVelocity + pendingAngularAcceleration * deltaTime) / (1f + deltaTime * 0.05f);
                 transform.position += velocity * deltaTime;
                 float angle = angularVelocity.magnitude * deltaTime * Mathf.Rad2Deg;
                 transform.rotation = (Quaternion.AngleAxis(angle, angularVelocity) * transform.rotation).Normalized();
