@@ -206,17 +206,18 @@ public sealed class Vehicle
     public Vehicle(string name, EntityDriveable entity)
     {
         this.entity = entity;
-        foreach (KeyValuePair<string, string> property in Configs[name].Values)
+        DynamicProperties properties = Configs[name];
+        foreach (string key in properties.Values.Keys)
         {
-            FieldInfo field = typeof(Vehicle).GetField(property.Key);
+            FieldInfo field = typeof(Vehicle).GetField(key);
             if (field != null)
             {
                 float value = 0f;
-                Configs[name].ParseFloat(property.Key, ref value);
+                properties.ParseFloat(key, ref value);
                 field.SetValue(this, value);
             }
         }
-        Configs[name].ParseInt("Durability", ref itemValue.BaseMaxUseTimes);
+        properties.ParseInt("Durability", ref itemValue.BaseMaxUseTimes);
     }
 
     public Vector3 CurrentVelocity

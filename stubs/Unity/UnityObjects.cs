@@ -285,6 +285,7 @@ namespace UnityEngine
     public static class PlayerLoop
     {
         private static readonly Dictionary<Tuple<Type, string>, MethodInfo> Messages = new Dictionary<Tuple<Type, string>, MethodInfo>();
+        private static readonly Dictionary<Type, int> Orders = new Dictionary<Type, int>();
         private static float fixedAccumulator;
 
         public static void RunFrame(float deltaTime)
@@ -322,8 +323,13 @@ namespace UnityEngine
 
         private static int ExecutionOrder(Type type)
         {
-            var attribute = type.GetCustomAttribute<DefaultExecutionOrder>();
-            return attribute != null ? attribute.order : 0;
+            int order;
+            if (!Orders.TryGetValue(type, out order))
+            {
+                var attribute = type.GetCustomAttribute<DefaultExecutionOrder>();
+                order = Orders[type] = attribute != null ? attribute.order : 0;
+            }
+            return order;
         }
 
         private static MethodInfo Find(Type type, string message)

@@ -10,7 +10,6 @@ namespace UnityEngine
 {
     public enum ForceMode
     {
-        Force,
         Acceleration
     }
 
@@ -29,7 +28,6 @@ namespace UnityEngine
 
     public sealed class Rigidbody : Component
     {
-        public float mass = 1f;
         public bool useGravity = true;
         public bool isKinematic;
         public CollisionDetectionMode collisionDetectionMode;
@@ -40,12 +38,12 @@ namespace UnityEngine
 
         public void AddForce(Vector3 force, ForceMode mode)
         {
-            pendingAcceleration += mode == ForceMode.Acceleration ? force : force / mass;
+            pendingAcceleration += force;
         }
 
         public void AddTorque(Vector3 torque, ForceMode mode)
         {
-            pendingAngularAcceleration += mode == ForceMode.Acceleration ? torque : torque / mass;
+            pendingAngularAcceleration += torque;
         }
 
         internal void Integrate(float deltaTime)
