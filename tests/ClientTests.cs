@@ -55,6 +55,12 @@ namespace HoverBikeMod.Tests
                 Assert.Equal(new[] { "Hover", "Thrust", "Turbo" }, ShownEffects(bike));
                 Assert.False(headlight.enabled);
 
+                // The game rebuilds the model: the new one's headlight is bound.
+                Transform rebuilt = Object.Instantiate(bike.ModelTransform.gameObject).transform;
+                Object.Destroy(bike.ModelTransform.gameObject);
+                bike.ModelTransform = rebuilt;
+                headlight = rebuilt.GetComponentsInChildren<Light>(true).Single();
+
                 bike.IsHeadlightOn = true;
                 bike.vehicle.EffectLightIntensity = 0.5f;
                 game.Drive(0.3f, jump: true);

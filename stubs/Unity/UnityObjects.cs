@@ -13,6 +13,34 @@ namespace UnityEngine
     {
         public virtual string name { get; set; }
 
+        // As in Unity, a destroyed object compares equal to null.
+        internal virtual bool IsDestroyed
+        {
+            get { return false; }
+        }
+
+        public static bool operator ==(Object left, Object right)
+        {
+            bool leftGone = ReferenceEquals(left, null) || left.IsDestroyed;
+            bool rightGone = ReferenceEquals(right, null) || right.IsDestroyed;
+            return leftGone || rightGone ? leftGone && rightGone : ReferenceEquals(left, right);
+        }
+
+        public static bool operator !=(Object left, Object right)
+        {
+            return !(left == right);
+        }
+
+        public override bool Equals(object other)
+        {
+            return base.Equals(other);
+        }
+
+        public override int GetHashCode()
+        {
+            return base.GetHashCode();
+        }
+
         public static void Destroy(Object target)
         {
             var component = target as Component;
@@ -53,6 +81,11 @@ namespace UnityEngine
         internal readonly List<Component> Components = new List<Component>();
         internal bool Destroyed;
         public int layer;
+
+        internal override bool IsDestroyed
+        {
+            get { return Destroyed; }
+        }
 
         public GameObject(string name)
         {
@@ -128,6 +161,11 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public Transform transform { get { return gameObject.transform; } }
 
+        internal override bool IsDestroyed
+        {
+            get { return gameObject.Destroyed || !gameObject.Components.Contains(this); }
+        }
+
         public override string name
         {
             get { return gameObject.name; }
@@ -168,7 +206,28 @@ namespace UnityEngine
 
     public class Behaviour : Component
     {
-        public bool enabled = true;
+        private bool enabledValue = true;
+
+        // Unity refuses to touch a destroyed component.
+        public bool enabled
+        {
+            get { return enabledValue; }
+            set
+            {
+                if (IsDestroyed)
+                {
+                    throw new MissingReferenceException("The " + GetType().Name + " has been destroyed.");
+                }
+                enabledValue = value;
+            }
+        }
+    }
+
+    public class MissingReferenceException : Exception
+    {
+        public MissingReferenceException(string message) : base(message)
+        {
+        }
     }
 
     public class MonoBehaviour : Behaviour
@@ -208,7 +267,7 @@ namespace UnityEngine
             foreach (string part in path.Split('/'))
             {
                 node = node.Children.FirstOrDefault(child => child.gameObject.name == part);
-                if (node == null)
+                if (ReferenceEquals(node, null))
                 {
                     return null;
                 }
@@ -314,7 +373,7 @@ namespace UnityEngine
             foreach (MonoBehaviour behaviour in behaviours)
             {
                 MethodInfo method = Find(behaviour.GetType(), message);
-                if (behaviour.enabled && !behaviour.gameObject.Destroyed && behaviour.gameObject.Components.Contains(behaviour) && method != null)
+                if (!behaviour.IsDestroyed && behaviour.enabled && method != null)
                 {
                     method.Invoke(behaviour, null);
                 }

@@ -40,6 +40,10 @@ namespace HoverBikeMod
         {
             for (int index = 0; index < lights.Length; index++)
             {
+                if (lights[index] == null)
+                {
+                    continue;
+                }
                 lights[index].enabled = false;
                 lights[index].intensity = prefabIntensities[index];
             }
