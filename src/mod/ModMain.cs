@@ -37,7 +37,7 @@ namespace HoverBikeMod
             0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00,
             0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00
         };
-        private static UnityEngine.AssetBundle mainBundle;
+        private static AssetBundle mainBundle;
         private static string mainBundleKey;
         private static bool initialized;
 
@@ -55,15 +55,15 @@ namespace HoverBikeMod
 
             string virtualBundlePath = ResolveMainBundlePath(mod);
             string bundleKey = virtualBundlePath + "1";
-            UnityEngine.AssetBundle sessionBundle = LoadContainerBundle(Path.Combine(mod.Path, "Resources", MainContainerFileName), "main");
-            UnityEngine.AssetBundle protectedBundle = sessionBundle;
+            AssetBundle sessionBundle = LoadContainerBundle(Path.Combine(mod.Path, "Resources", MainContainerFileName), "main");
+            AssetBundle protectedBundle = sessionBundle;
             try
             {
                 if (!ContainsAssetName(protectedBundle, MainAssetName))
                 {
                     throw new InvalidDataException("Protected main AssetBundle does not contain the Nightwake-9 prefab.");
                 }
-                System.Collections.Generic.Dictionary<string, AssetBundleManager.AssetBundleRef> refs = AssetBundleManager.Instance.dictAssetBundleRefs;
+                Dictionary<string, AssetBundleManager.AssetBundleRef> refs = AssetBundleManager.Instance.dictAssetBundleRefs;
                 if (refs.ContainsKey(bundleKey))
                 {
                     throw new InvalidDataException("Nightwake-9 AssetBundle cache key was already registered before initialization.");
@@ -91,7 +91,7 @@ namespace HoverBikeMod
             }
         }
 
-        public static UnityEngine.AssetBundle LoadRiderBundle(string modPath)
+        public static AssetBundle LoadRiderBundle(string modPath)
         {
             if (!initialized)
             {
@@ -100,7 +100,7 @@ namespace HoverBikeMod
             return LoadContainerBundle(Path.Combine(modPath, "Resources", RiderContainerFileName), "rider");
         }
 
-        private static UnityEngine.AssetBundle LoadContainerBundle(string path, string role)
+        private static AssetBundle LoadContainerBundle(string path, string role)
         {
             if (!File.Exists(path))
             {
@@ -114,7 +114,7 @@ namespace HoverBikeMod
                 container = File.ReadAllBytes(path);
                 uint crc;
                 payload = HoverBikeAssetCore.ProtectedAssetCore.Unprotect(container, ExternalKeyShare, out crc);
-                UnityEngine.AssetBundle bundle = UnityEngine.AssetBundle.LoadFromMemory(payload, crc);
+                AssetBundle bundle = AssetBundle.LoadFromMemory(payload, crc);
                 if (bundle == null)
                 {
                     throw new InvalidDataException("Unity rejected the authenticated " + role + " AssetBundle payload.");
@@ -149,7 +149,7 @@ namespace HoverBikeMod
             return identifier.BundlePath;
         }
 
-        private static bool ContainsAssetName(UnityEngine.AssetBundle bundle, string expected)
+        private static bool ContainsAssetName(AssetBundle bundle, string expected)
         {
             string[] names = bundle.GetAllAssetNames();
             for (int index = 0; index < names.Length; index++)
@@ -170,7 +170,7 @@ namespace HoverBikeMod
 
         private static void ShutdownMainBundle()
         {
-            UnityEngine.AssetBundle bundle = mainBundle;
+            AssetBundle bundle = mainBundle;
             string key = mainBundleKey;
             mainBundle = null;
             mainBundleKey = null;

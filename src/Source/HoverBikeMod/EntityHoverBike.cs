@@ -2,8 +2,8 @@ using UnityEngine;
 
 namespace HoverBikeMod
 {
-    [UnityEngine.Scripting.PreserveAttribute]
-    public sealed class EntityHoverBike : global::EntityDriveable
+    [UnityEngine.Scripting.Preserve]
+    public sealed class EntityHoverBike : EntityDriveable
     {
         private static readonly string[] ProbePaths =
         {
@@ -16,8 +16,8 @@ namespace HoverBikeMod
 
         private const int ProbeCount = 5;
 
-        private readonly UnityEngine.Transform[] probeTransforms = new UnityEngine.Transform[ProbeCount];
-        private readonly UnityEngine.RaycastHit[] probeHits = new UnityEngine.RaycastHit[8];
+        private readonly Transform[] probeTransforms = new Transform[ProbeCount];
+        private readonly RaycastHit[] probeHits = new RaycastHit[8];
         private readonly HoverBikeRiderAnimationBinding riderAnimationBinding = new HoverBikeRiderAnimationBinding();
         private readonly HoverBikeEffectsController effectsController = new HoverBikeEffectsController();
         private readonly HoverBikeHeadlightController headlightController = new HoverBikeHeadlightController();
@@ -34,7 +34,7 @@ namespace HoverBikeMod
         private float nextDiagnosticTime;
         private EntityAlive pendingRiderTransformLog;
         private bool riderBindingObserved;
-        private UnityEngine.Transform calibratedVisualRoot;
+        private Transform calibratedVisualRoot;
         private bool vehicleCalibrationApplied;
 
         private float cruiseClearance = 1.10f;
@@ -348,7 +348,7 @@ namespace HoverBikeMod
             if (!debugLogging || rider != pendingRiderTransformLog)
                 return;
 
-            UnityEngine.Animator animator;
+            Animator animator;
             if (!riderAnimationBinding.TryGetBoundAnimator(rider, out animator))
             {
                 riderBindingObserved = false;
@@ -434,7 +434,7 @@ namespace HoverBikeMod
                    value.z.ToString("0.000", System.Globalization.CultureInfo.InvariantCulture);
         }
 
-        private void ReadSettings(global::DynamicProperties properties)
+        private void ReadSettings(DynamicProperties properties)
         {
             properties.ParseFloat("HoverCruiseClearance", ref cruiseClearance);
             properties.ParseFloat("HoverMinimumClearance", ref minimumClearance);
