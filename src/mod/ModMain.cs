@@ -5,7 +5,10 @@ using UnityEngine;
 
 namespace HoverBikeMod
 {
-    internal static class HoverBikeDiagnostics { internal static readonly bool Enabled = false;
+    internal static class HoverBikeDiagnostics
+    {
+        internal static readonly bool Enabled = false;
+
         public static void Trace(string message)
         {
             if (!Enabled)
@@ -55,8 +58,7 @@ namespace HoverBikeMod
 
             string virtualBundlePath = ResolveMainBundlePath(mod);
             string bundleKey = virtualBundlePath + "1";
-            AssetBundle sessionBundle = LoadContainerBundle(Path.Combine(mod.Path, "Resources", MainContainerFileName), "main");
-            AssetBundle protectedBundle = sessionBundle;
+            AssetBundle protectedBundle = LoadContainerBundle(Path.Combine(mod.Path, "Resources", MainContainerFileName), "main");
             try
             {
                 if (!ContainsAssetName(protectedBundle, MainAssetName))

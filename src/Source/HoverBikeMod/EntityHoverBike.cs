@@ -1562,9 +1562,11 @@ namespace HoverBikeMod
 
             public SupportSample(bool isSupported, float clearance, float groundHeight, Vector3 normal, int hitCount)
             {
-                IsSupported = isSupported; Clearance = clearance;
+                IsSupported = isSupported;
+                Clearance = clearance;
                 GroundHeight = groundHeight;
-                Normal = normal; HitCount = hitCount;
+                Normal = normal;
+                HitCount = hitCount;
             }
         }
 
